@@ -59,6 +59,7 @@ namespace Lib.Framework.Conllection
 
         public void Dispose()
         {
+            this._enumerator.Dispose();
         }
 
         private readonly object _obj;
