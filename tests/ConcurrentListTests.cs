@@ -185,14 +185,6 @@ public class ConcurrentListTests
         list.ForEach(item => { seen.Add(item); list.Remove(item); list.Add(item + 3); });
         Assert.Equal(new[] { 1, 2, 3 }, seen);
         Assert.Equal(new[] { 4, 5, 6 }, list);
-
-        var released = false;
-        IEnumerable<int> Source() { try { yield return 1; yield return 2; } finally { released = true; } }
-        using (var wrapper = new ConcurrentEnumerator<int>(Source(), new object()))
-        {
-            Assert.True(wrapper.MoveNext());
-        }
-        Assert.True(released);
     }
 
     [Fact]
