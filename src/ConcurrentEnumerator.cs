@@ -1,6 +1,4 @@
-using System;
 using System.Collections;
-using System.Collections.Generic;
 
 namespace Lib.Framework.Conllection
 {
@@ -9,7 +7,7 @@ namespace Lib.Framework.Conllection
     /// shared object; callers that lock the same object while changing the collection cannot
     /// interleave with a single step of the walk.
     /// </summary>
-    internal sealed class ConcurrentEnumerator<T> : IEnumerator<T>, IDisposable, IEnumerator
+    internal sealed class ConcurrentEnumerator<T> : IEnumerator<T>
     {
         public T Current
         {
