@@ -18,7 +18,7 @@ namespace Lib.Framework.Conllection
             }
         }
 
-        object IEnumerator.Current
+        object? IEnumerator.Current
         {
             get
             {
