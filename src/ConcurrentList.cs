@@ -640,7 +640,7 @@ public sealed class ConcurrentList<T> : IList<T>, IReadOnlyList<T>, IList
     /// The non-generic enumerator reuses the snapshot enumerator, so it never throws when the list
     /// changes during iteration.
     /// </summary>
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+    IEnumerator IEnumerable.GetEnumerator()
         => GetEnumerator();
     #endregion
 
