@@ -670,7 +670,7 @@ public sealed class ConcurrentList<T> : IList<T>, IReadOnlyList<T>, IList
             // For a reference or Nullable<T> element type, a null value looks up default(T), which
             // is null; for a non-nullable value type no element can be null, so the answer is
             // false without a lookup.
-            return IsNullAssignable ? Contains(default!) : false;
+            return IsNullAssignable && Contains(default!);
         }
         if (value is T t)
         {
